@@ -283,8 +283,9 @@ namespace ComPortCleaner
                 // written.
                 if (parts.Length >= 2)
                 {
+                    // .reg string values escape each backslash, or regedit stores a broken path.
                     string ftdiDataStr = string.Format(@"\\?\ftdibus#{0}#0000#{{86e0d1e0-8089-11d0-9ce4-08003e301f73}}", parts[1].ToLower());
-                    names.Add(string.Format("\"COM{0}\"=\"{1}\"", portNum, ftdiDataStr));
+                    names.Add(string.Format("\"COM{0}\"=\"{1}\"", portNum, ftdiDataStr.Replace(@"\", @"\\")));
                 }
 
                 string[] sets = { "CurrentControlSet", "ControlSet001" };

@@ -83,7 +83,7 @@ namespace ComPortCleaner.Tests
                     Assert.Contains(string.Format("[HKEY_LOCAL_MACHINE\\SYSTEM\\{0}\\Enum\\{1}]\n\"FriendlyName\"=\"USB Serial Port (COM{2})\"\n", set, ids[i], port), reg);
                     Assert.Contains(string.Format("[HKEY_LOCAL_MACHINE\\SYSTEM\\{0}\\Enum\\{1}\\Device Parameters]\n\"PortName\"=\"COM{2}\"\n", set, ids[i], port), reg);
                 }
-                Assert.Equal(2, Count(reg, string.Format("\"COM{0}\"=\"\\\\?\\ftdibus#{1}#0000#{{86e0d1e0-8089-11d0-9ce4-08003e301f73}}\"\n", port, ids[i].Split('\\')[1].ToLower())));
+                Assert.Equal(2, Count(reg, string.Format("\"COM{0}\"=\"\\\\\\\\?\\\\ftdibus#{1}#0000#{{86e0d1e0-8089-11d0-9ce4-08003e301f73}}\"\n", port, ids[i].Split('\\')[1].ToLower())));
                 Assert.Contains(string.Format("\"\\\\Device\\\\VCP{0}\"=\"COM{1}\"\n", i, port), reg);
             }
             Assert.Equal(2, Count(reg, "\"ComDB\"=hex:1f,00,00,00,00,00,00,00,00,00,00,00,00,00,00,00,00,00,00,00,00,00,\\\n  00,00,00,00,00,00,00,00,00,00\n"));
