@@ -7,7 +7,7 @@ namespace ComPortCleaner
     {
         static void Main(string[] args)
         {
-            string kVid = null, kPid = null;
+            string vid = null, pid = null;
             string outPath = "output.reg";
             for (int i = 0; i < args.Length; i++)
             {
@@ -15,26 +15,26 @@ namespace ComPortCleaner
                 // case.
                 var s = args[i].ToLower();
                 if (s == "-o" && i + 1 < args.Length) outPath = args[++i];
-                else if (s == "-vid" && i + 1 < args.Length) kVid = args[++i];
-                else if (s == "-pid" && i + 1 < args.Length) kPid = args[++i];
+                else if (s == "-vid" && i + 1 < args.Length) vid = args[++i];
+                else if (s == "-pid" && i + 1 < args.Length) pid = args[++i];
             }
 
             Console.WriteLine("=================================================");
             Console.WriteLine("  DORVIVEX Device Management & RegGen Utility (v2.2)");
             Console.WriteLine("=================================================\n");
 
-            var rawList = DeviceManager.GetDevices(ScanMode.UsbOnly, kVid, kPid);
+            var rawList = DeviceManager.GetDevices(ScanMode.UsbOnly, vid, pid);
             if (rawList.Count == 0) { Console.WriteLine("No devices found."); return; }
 
             // Connected devices come first, because true sorts after false when descending. Then
             // they are ordered by PCIROOT location, then by instance ID.
-            var people = rawList
+            var sorted = rawList
                 .OrderByDescending(d => d.IsPresent)
                 .ThenBy(d => d.SortLocation)
                 .ThenBy(d => d.PnPDeviceID)
                 .ToList();
 
-            foreach (var d in people)
+            foreach (var d in sorted)
             {
                 // "Phantom" marks a node whose status query failed, meaning it is not currently
                 // connected.
@@ -45,11 +45,11 @@ namespace ComPortCleaner
 
             // Only connected devices are passed on; the generator then further narrows them to
             // FTDIBUS IDs. If none remain, only the deletions are written.
-            var ftdi = people.Where(d => d.IsPresent).ToList();
-            if (ftdi.Count > 0)
+            var connected = sorted.Where(d => d.IsPresent).ToList();
+            if (connected.Count > 0)
             {
-                Console.WriteLine(string.Format("[Action] Generating {0} to {1}", ftdi.Count, outPath));
-                RegGenerator.GenerateRegFile(ftdi, outPath);
+                Console.WriteLine(string.Format("[Action] Generating {0} to {1}", connected.Count, outPath));
+                RegGenerator.GenerateRegFile(connected, outPath);
                 Console.WriteLine("[Success] Done.");
             }
 
