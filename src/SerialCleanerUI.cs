@@ -63,8 +63,8 @@ namespace ComPortCleaner
         [DllImport("cfgmgr32.dll", CharSet = CharSet.Auto)]
         private static extern int CM_Get_DevNode_Registry_Property(int dnDevInst, uint ulProperty, out uint pulRegDataType, byte[] Buffer, ref uint pulLength, uint ulFlags);
 
-        [DllImport("advapi32.dll", EntryPoint = "RegQueryValueEx", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern int RegQueryEx(IntPtr hKey, string lpValueName, int lpReserved, out uint lpType, StringBuilder lpData, ref uint lpcbData);
+        [DllImport("advapi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern int RegQueryValueEx(IntPtr hKey, string lpValueName, int lpReserved, out uint lpType, StringBuilder lpData, ref uint lpcbData);
 
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern int RegCloseKey(IntPtr hKey);
@@ -181,7 +181,7 @@ namespace ComPortCleaner
                     // sz is a byte count, so 512 bytes matches the 256-character buffer.
                     uint type, sz = 512;
                     StringBuilder sb = new StringBuilder(256);
-                    if (RegQueryEx(hKey, "PortName", 0, out type, sb, ref sz) == 0)
+                    if (RegQueryValueEx(hKey, "PortName", 0, out type, sb, ref sz) == 0)
                     {
                         string s = sb.ToString();
                         // Only values that begin with COM count as a port; any other PortName
