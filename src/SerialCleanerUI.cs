@@ -246,10 +246,10 @@ namespace ComPortCleaner
             sb.AppendLine("Windows Registry Editor Version 5.00");
             sb.AppendLine();
 
-            // s is the first port assigned, and e is the highest port whose leftover entries are
-            // removed.
-            int s = 4;
-            int e = 30;
+            // firstPort is the first port assigned, and lastPort is the highest port whose leftover
+            // entries are removed.
+            int firstPort = 4;
+            int lastPort = 30;
 
             // ComDB is 32 bytes, one bit per port, for 256 ports. Bit n-1 stands for COMn.
             byte[] bitmap = new byte[32];
@@ -261,9 +261,9 @@ namespace ComPortCleaner
             foreach (var p in portPaths)
             {
                 sb.AppendLine(string.Format("[{0}]", p));
-                for (int i = 0; i < onlineFtdi.Count; i++) sb.AppendLine(string.Format("\"COM{0}:\"=\"9600,n,8,1\"", s + i));
+                for (int i = 0; i < onlineFtdi.Count; i++) sb.AppendLine(string.Format("\"COM{0}:\"=\"9600,n,8,1\"", firstPort + i));
                 // In .reg syntax, the value "=-" deletes the named value.
-                for (int n = s + onlineFtdi.Count; n <= e; n++) sb.AppendLine(string.Format("\"COM{0}:\"=-", n));
+                for (int n = firstPort + onlineFtdi.Count; n <= lastPort; n++) sb.AppendLine(string.Format("\"COM{0}:\"=-", n));
                 sb.AppendLine();
             }
 
@@ -271,7 +271,7 @@ namespace ComPortCleaner
             var names = new List<string>();
             for (int i = 0; i < onlineFtdi.Count; i++)
             {
-                int portNum = s + i;
+                int portNum = firstPort + i;
                 string path = onlineFtdi[i].PnPDeviceID;
                 int idx = portNum - 1;
                 // For example, COM4 gives idx 3, which sets bit 3 of byte 0, so byte 0 becomes
@@ -284,8 +284,8 @@ namespace ComPortCleaner
                 if (parts.Length >= 2)
                 {
                     // .reg string values escape each backslash, or regedit stores a broken path.
-                    string ftdiDataStr = string.Format(@"\\?\ftdibus#{0}#0000#{{86e0d1e0-8089-11d0-9ce4-08003e301f73}}", parts[1].ToLower());
-                    names.Add(string.Format("\"COM{0}\"=\"{1}\"", portNum, ftdiDataStr.Replace(@"\", @"\\")));
+                    string interfacePath = string.Format(@"\\?\ftdibus#{0}#0000#{{86e0d1e0-8089-11d0-9ce4-08003e301f73}}", parts[1].ToLower());
+                    names.Add(string.Format("\"COM{0}\"=\"{1}\"", portNum, interfacePath.Replace(@"\", @"\\")));
                 }
 
                 string[] sets = { "CurrentControlSet", "ControlSet001" };
@@ -321,13 +321,13 @@ namespace ComPortCleaner
 
                 sb.AppendLine(string.Format(@"[{0}\Devices]", p));
                 foreach (var name in names) sb.AppendLine(name);
-                for (int n = s + onlineFtdi.Count; n <= e; n++) sb.AppendLine(string.Format("\"COM{0}\"=-", n));
+                for (int n = firstPort + onlineFtdi.Count; n <= lastPort; n++) sb.AppendLine(string.Format("\"COM{0}\"=-", n));
                 sb.AppendLine();
             }
 
             // SERIALCOMM (HARDWARE)
             sb.AppendLine(@"[HKEY_LOCAL_MACHINE\HARDWARE\DEVICEMAP\SERIALCOMM]");
-            for (int i = 0; i < onlineFtdi.Count; i++) sb.AppendLine(string.Format("\"\\\\Device\\\\VCP{0}\"=\"COM{1}\"", i, s + i));
+            for (int i = 0; i < onlineFtdi.Count; i++) sb.AppendLine(string.Format("\"\\\\Device\\\\VCP{0}\"=\"COM{1}\"", i, firstPort + i));
             // VCP slots from the device count up to 25 are deleted.
             for (int i = onlineFtdi.Count; i <= 25; i++) sb.AppendLine(string.Format("\"\\\\Device\\\\VCP{0}\"=-", i));
 
